@@ -59,7 +59,7 @@ public class AppSolutionTemplateConfig : SolutionBuilderTemplateConfig,
     public SolutionName SolutionName { get; set; } = null!;
 
     // Pro defaults to true for any license other than Free.
-    public bool Pro { get; set; } = StudioModelHandler.LicenseType != StudioLicenseTypes.Free;
+    public bool Pro { get; set; } = StudioModelHandler.LicenseType != StudioLicenseType.Free;
 
     public bool UseOpenSourceTemplate { get; set; }
 

@@ -43,7 +43,7 @@ public class ModuleDddSolutionTemplateConfig : SolutionBuilderTemplateConfig,
     /// The default is computed once per instance from the current license. Any non-free license
     /// turns Pro on.
     /// </summary>
-    public bool Pro { get; set; } = StudioModelHandler.LicenseType != LicenseType.Free;
+    public bool Pro { get; set; } = StudioModelHandler.LicenseType != StudioLicenseType.Free;
     public bool IncludeTests { get; set; } = false;
     
     /// <summary>

@@ -39,7 +39,7 @@ public class ModuleStandardSolutionTemplateConfig :
     /// Evaluated when the config is created, so it reflects the licence type at that moment, not
     /// when the template runs.
     /// </summary>
-    public bool Pro { get; set; } = StudioModelHandler.LicenseType != LicenseType.Community;
+    public bool Pro { get; set; } = StudioModelHandler.LicenseType != StudioLicenseType.Community;
     public bool IncludeTests { get; set; } = true;
     
     /// <summary>

@@ -49,7 +49,7 @@ public class AppCreateTlsSecretsStep : SolutionBuildPipelineStep
 
                 // Validation is off so a non-zero exit is reported with the captured stderr text
                 // instead of a generic CliWrap exception.
-                var result = await Cli.Wrap("pwsh")
+                var result = await CliWrap.Cli.Wrap("pwsh")
                     .WithArguments(builder => builder.Add("-Command").Add(command))
                     .WithWorkingDirectory(workingDirectory)
                     .WithValidation(CommandResultValidation.None)

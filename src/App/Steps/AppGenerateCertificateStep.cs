@@ -65,7 +65,7 @@ public class AppGenerateCertificateStep : SolutionBuildPipelineStep
     private static async Task GenerateCert(string authServerDefaultPassPhrase, string workingDirectory)
     {
         var errorStream = new StringBuilder();
-        var generateSigningCertificateResult = await Cli.Wrap("pwsh")
+        var generateSigningCertificateResult = await CliWrap.Cli.Wrap("pwsh")
             .WithArguments(builder => builder.Add("-Command")
                 .Add("dotnet dev-certs https -v -ep ./openiddict.pfx -p '" +
                      authServerDefaultPassPhrase.Replace("'", "''") + "'"))

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Volo.Abp.Cli.LIbs;
 using Volo.Abp.Cli.Utils;
 using Volo.Abp.DependencyInjection;
-using Volo.Abp.IO;
 using Volo.Abp.Studio.Cmd;
 using Volo.Abp.Studio.Extensions.StandardTemplates.SolutionTemplates.Upgrading;
 using Volo.Abp.Studio.Licensing;
@@ -44,7 +43,7 @@ public class AppSolutionUpgrader : SolutionUpgraderBase, ISolutionUpgrader, ITra
 
         // The package source and license code are added before modules change and before restore,
         // so the Pro packages can be restored.
-        await AddNugetAltaTroSourceAsync(context, StudioModelHandler.DeveloperApiKey);
+        await AddNugetAbpIoSourceAsync(context, StudioModelHandler.DeveloperApiKey);
         await AddLicenseCodeAsync(context, StudioModelHandler.DeveloperApiKey);
         await ConvertToLeptonXAsync(packageInfos);
         await _moduleUpgrader.RemoveFreeModulesAsync(context);

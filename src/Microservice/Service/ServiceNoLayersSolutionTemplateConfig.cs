@@ -137,7 +137,7 @@ public class ServiceNoLayersSolutionTemplateConfig : SolutionBuilderTemplateConf
             Folder = "services",
             HealthStatusEndpoint = "/health-status",
             HealthUiEndpoint = "/health-ui",
-            KubernetesService = ".*-" + SolutionName.FullName.RemovePostFix("Service", StringComparison.OrdinalIgnoreCase).ToLowerInvariant() + "$"
+            KubernetesService = ".*-" + SolutionName.FullName.RemovePostFix(StringComparison.OrdinalIgnoreCase, "Service").ToLowerInvariant() + "$"
         });
 
         return applications;

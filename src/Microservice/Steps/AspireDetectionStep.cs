@@ -7,7 +7,6 @@ using Volo.Abp.Cli.ProjectBuilding;
 using Volo.Abp.Studio.SolutionTemplates;
 using Volo.Abp.Studio.SolutionTemplates.Common;
 using Volo.Abp.Studio.SolutionTemplates.Pipelines;
-using Volo.Abp.Threading;
 using SearchOption = System.IO.SearchOption;
 
 namespace Volo.Abp.Studio.Extensions.StandardTemplates.Microservice.Steps;

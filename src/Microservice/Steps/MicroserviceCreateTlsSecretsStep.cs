@@ -57,7 +57,7 @@ public class MicroserviceCreateTlsSecretsStep : SolutionBuildPipelineStep
 
                 var errorStream = new StringBuilder();
 
-                var result = await Cli.Wrap("pwsh")
+                var result = await CliWrap.Cli.Wrap("pwsh")
                     .WithArguments(args)
                     .WithWorkingDirectory(workingDirectory)
                     .WithValidation(CommandResultValidation.None)

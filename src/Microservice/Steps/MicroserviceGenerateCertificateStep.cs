@@ -36,7 +36,7 @@ public class MicroserviceGenerateCertificateStep : SolutionBuildPipelineStep
 
                 var errorStream = new System.Text.StringBuilder();
 
-                var result = await Cli.Wrap("dotnet")
+                var result = await CliWrap.Cli.Wrap("dotnet")
                     .WithArguments(new[] { "dev-certs", "https", "-v", "-ep", "./openiddict.pfx", "-p", templateConfig.AuthServerDefaultPassPhrase ?? string.Empty })
                     .WithWorkingDirectory(workingDirectory)
                     .WithValidation(CommandResultValidation.None)

@@ -16,11 +16,9 @@ using Volo.Abp.Cli.Licensing;
 using Volo.Abp.Cli.Utils;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.Studio.Cmd;
-using Volo.Abp.Studio.Modifying.Modules;
 using Volo.Abp.Studio.Modifying.Upgrading;
 using Volo.Abp.Studio.Package;
 using Volo.Abp.Studio.Services;
-using Volo.Abp.Threading;
 
 namespace Volo.Abp.Studio.Extensions.StandardTemplates.SolutionTemplates.Upgrading;
 
@@ -404,7 +402,7 @@ public abstract class SolutionUpgraderBase
 
         if (FileSystem.File.Exists(filePath))
         {
-            await Cli.Wrap("pwsh")
+            await CliWrap.Cli.Wrap("pwsh")
                 .WithArguments("-Command \"./" + fileName)
                 .WithWorkingDirectory(context.RootFolder)
                 .WithValidation(CommandResultValidation.None)

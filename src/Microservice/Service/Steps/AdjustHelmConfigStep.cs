@@ -13,10 +13,7 @@ using Volo.Abp.DependencyInjection;
 using Volo.Abp.Studio.Helpers;
 using Volo.Abp.Studio.SolutionTemplates.Common;
 using Volo.Abp.Studio.SolutionTemplates.Pipelines;
-using Volo.Abp.Studio.SolutionTemplates.Pipelines.Abstractions;
-using Volo.Abp.Studio.SolutionTemplates.Pipelines.Actions;
 using Volo.Abp.TextTemplating;
-using Volo.Abp.Threading;
 
 namespace Volo.Abp.Studio.Extensions.StandardTemplates.Microservice.Service.Steps;
 

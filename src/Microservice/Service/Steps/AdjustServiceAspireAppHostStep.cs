@@ -7,7 +7,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.DependencyInjection;
-using Volo.Abp.Studio.Extensions.StandardSolutionTemplates;
+using Volo.Abp.Studio.Extensions.StandardTemplates;
 using Volo.Abp.Studio.SolutionTemplates.Pipelines;
 using Volo.Abp.Studio.SolutionTemplates.Common;
 using Volo.Abp.Studio.Packages.Modifying;

@@ -2,7 +2,6 @@ using System.IO;
 using System.IO.Abstractions;
 using System.Threading.Tasks;
 using Volo.Abp.DependencyInjection;
-using Volo.Abp.Studio.Modifying.Modules;
 using Volo.Abp.Studio.Modifying.Upgrading;
 using Volo.Abp.Studio.Package;
 
