@@ -172,9 +172,13 @@ string? FindInvalidChoice(object config)
     {
         var getValid = config.GetType().GetMethod("GetValid" + property.Name + "s", Type.EmptyTypes)
                        ?? config.GetType().GetMethod("GetValid" + property.Name, Type.EmptyTypes);
-        var valid = getValid?.Invoke(config, null) as string[];
+        if (getValid?.Invoke(config, null) is not string[] valid)
+        {
+            continue;
+        }
+
         var chosen = property.GetValue(config) switch { string s => [s], IEnumerable<string> set => set.ToArray(), _ => Array.Empty<string>() };
-        if (valid is { Length: > 0 } && chosen.FirstOrDefault(c => !valid.Contains(c)) is { } invalid)
+        if (valid.Length > 0 && chosen.FirstOrDefault(c => !valid.Contains(c)) is { } invalid)
         {
             return $"'{invalid}' is not a valid {property.Name}. Valid values: {string.Join(", ", valid)}";
         }

@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.Studio.SolutionTemplates;
 using Volo.Abp.Studio.SolutionTemplates.Pipelines;
 using Volo.Abp.Internal.Telemetry;
+using Volo.Abp.Studio.Extensions.StandardTemplates.ModuleStandard.Steps;
 using System.Collections.Generic;
 
 namespace Volo.Abp.Studio.Extensions.StandardTemplates.ModuleStandard;
@@ -26,6 +27,7 @@ public class ModuleStandardTemplateSolutionBuilder : ExtensionTemplateSolutionBu
     {
         steps.Add(new SolutionFileCleanStep());
         steps.Add(new LocalReferenceConverterStep());
+        steps.Add(new StandardModuleSolutionProjectRenamerStep());
     }
     
     /// <summary>
