@@ -1,0 +1,4 @@
+image:
+  repository: "{{ SolutionName | string.downcase }}/{{ MicroserviceNameWithoutPostfix | string.downcase }}"
+  tag: "latest"
+  pullPolicy: IfNotPresent
