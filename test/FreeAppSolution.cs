@@ -14,6 +14,8 @@ public static class FreeAppSolution
 
             protected override void OnModelCreating(ModelBuilder builder)
             {
+                base.OnModelCreating(builder);
+
                 builder.ConfigureIdentity();
                 builder.ConfigureOpenIddict();
                 builder.ConfigureTenantManagement();
@@ -101,7 +103,8 @@ public static class FreeAppSolution
 
     public static string WriteSingleLayer(TestFolder folder)
     {
-        Package(folder, "Acme.Notes", "host.mvc", "<PackageReference Include=\"Volo.Abp.EntityFrameworkCore.SqlServer\" Version=\"9.2.0\" />");
+        Package(folder, "Acme.Notes", "host.mvc",
+            "<PackageReference Include=\"Volo.Abp.AspNetCore.Mvc.UI.Theme.LeptonXLite\" Version=\"4.2.0\" />\n    <PackageReference Include=\"Volo.Abp.EntityFrameworkCore.SqlServer\" Version=\"9.2.0\" />");
         folder.Write("app/Acme.Notes/Data/NotesDbContext.cs", DbContext);
         folder.Write("app/Acme.Notes/Data/NotesDbMigrationService.cs", "using Volo.Abp.TenantManagement;");
         folder.Write("app/Acme.Notes/Menus/NotesMenuContributor.cs", MenuContributor);

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Volo.Abp.Cli.Licensing;
 using Volo.Abp.Cli.Utils;
@@ -89,10 +90,9 @@ public sealed class UpgradeTests : IDisposable
         Assert.Contains("using Volo.Saas.Tenants;", dbContext);
         Assert.Contains("IIdentityProDbContext, ISaasDbContext", dbContext);
         Assert.Contains("public DbSet<Edition> Editions  { get; set; }", dbContext);
-        Assert.Contains("builder.ConfigureIdentityPro();", dbContext);
-        Assert.Contains("builder.ConfigureSaas();", dbContext);
-        Assert.Contains("builder.ConfigureGdpr();", dbContext);
-        Assert.Contains("builder.ConfigureOpenIddict();", dbContext);
+        Assert.Single(Regex.Matches(dbContext, "void OnModelCreating"));
+        Assert.Contains("base.OnModelCreating(builder);\n\n        builder.ConfigureIdentityPro();\n        builder.ConfigureSaas();\n        builder.ConfigureGdpr();\n        builder.ConfigureOpenIddict();\n    }",
+            dbContext.ReplaceLineEndings("\n"));
         Assert.DoesNotContain("TenantManagement", dbContext);
         Assert.Contains("using Volo.Saas.Tenants;", _folder.Read("app/src/Acme.BookStore.Domain/Data/BookStoreDbMigrationService.cs"));
 

@@ -31,8 +31,6 @@ namespace Volo.Abp.Cli.ProjectBuilding
                 ? new SolutionName(fullName, null, fullName)
                 : new SolutionName(fullName, fullName[..lastDot], fullName[(lastDot + 1)..]);
         }
-
-        public override string ToString() => FullName;
     }
 }
 
@@ -119,18 +117,16 @@ namespace Volo.Abp.Cli.LIbs
         Task InstallLibsAsync(string directory);
     }
 
-    /// <summary>Runs "npm install" in each folder under <c>directory</c> that has a package.json (node_modules left out).</summary>
+    /// <summary>Runs "npm install" in each folder under <c>directory</c> that has a package.json (node_modules left out); a non-zero exit is thrown.</summary>
     public class InstallLibsService(ICmdHelper cmdHelper) : IInstallLibsService, ITransientDependency
     {
-        public Task InstallLibsAsync(string directory)
+        public async Task InstallLibsAsync(string directory)
         {
             foreach (var packageJson in Directory.GetFiles(directory, "package.json", SearchOption.AllDirectories)
                          .Where(p => !p.Contains("node_modules")))
             {
-                cmdHelper.RunCmd("npm install", Path.GetDirectoryName(packageJson)!);
+                await Studio.Services.CommandRunner.RunAsync(cmdHelper, "npm install", Path.GetDirectoryName(packageJson)!);
             }
-
-            return Task.CompletedTask;
         }
     }
 }

@@ -8,8 +8,6 @@ namespace System
     {
         public static bool IsNullOrWhiteSpace(this string? str) => string.IsNullOrWhiteSpace(str);
 
-        public static bool IsNullOrEmpty(this string? str) => string.IsNullOrEmpty(str);
-
         public static string RemovePostFix(this string str, params string[] postFixes)
             => str.RemovePostFix(StringComparison.Ordinal, postFixes);
 

@@ -23,18 +23,11 @@ namespace Volo.Abp.TextTemplating
     {
         public string Name { get; } = name;
 
-        public string? Layout { get; } = layout;
-
-        public string? DisplayName { get; } = displayName;
-
-        public bool IsInlineLocalized { get; private set; } = isInlineLocalized;
-
         public string? VirtualFilePath { get; private set; }
 
         public TemplateDefinition WithVirtualFilePath(string virtualFilePath, bool isInlineLocalized)
         {
             VirtualFilePath = virtualFilePath;
-            IsInlineLocalized = isInlineLocalized;
             return this;
         }
     }

@@ -1,6 +1,5 @@
 // Stand-in for the application framework's virtual file system (embedded files of an assembly,
 // served by path) and its JSON localization resources.
-using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Options;
@@ -43,10 +42,7 @@ namespace Volo.Abp.VirtualFileSystem
 namespace Volo.Abp.Localization
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public class LocalizationResourceNameAttribute(string name) : Attribute
-    {
-        public string Name { get; } = name;
-    }
+    public class LocalizationResourceNameAttribute(string name) : Attribute;
 
     public class AbpLocalizationOptions
     {
@@ -66,8 +62,6 @@ namespace Volo.Abp.Localization
     public class LocalizationResource(Type resourceType, string defaultCultureName)
     {
         public Type ResourceType { get; } = resourceType;
-
-        public string ResourceName { get; } = resourceType.GetCustomAttribute<LocalizationResourceNameAttribute>()?.Name ?? resourceType.FullName!;
 
         public string DefaultCultureName { get; } = defaultCultureName;
 
@@ -118,8 +112,6 @@ namespace Volo.Abp.Localization
 
             return Name;
         }
-
-        public override string ToString() => Name;
     }
 
     public class LanguageInfo(string cultureName)

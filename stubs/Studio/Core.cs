@@ -8,12 +8,12 @@ using Volo.Abp.Modularity;
 
 namespace Volo.Abp.Studio
 {
-    public class AbpStudioException(string? code = null, string? message = null, LogLevel logLevel = LogLevel.Error)
-        : Exception(message ?? code)
+    public class AbpStudioException : Exception
     {
-        public string? Code { get; } = code;
-
-        public LogLevel LogLevel { get; } = logLevel;
+        public AbpStudioException(string? code = null, string? message = null, LogLevel logLevel = LogLevel.Error)
+            : base(message ?? code)
+        {
+        }
 
         public AbpStudioException WithData(string name, object value)
         {

@@ -7,6 +7,7 @@ using Microsoft.Extensions.Options;
 using Newtonsoft.Json.Linq;
 using Scriban;
 using Scriban.Runtime;
+using Scriban.Syntax;
 using Volo.Abp.Cli.LIbs;
 using Volo.Abp.Cli.ProjectBuilding;
 using Volo.Abp.Cli.ProjectBuilding.Building.Steps;
@@ -53,8 +54,6 @@ namespace Volo.Abp.Studio.SolutionTemplates.Pipelines
     /// </summary>
     public abstract class PipelinedTemplateSolutionBuilderBase(string extensionName)
     {
-        public string ExtensionName { get; } = extensionName;
-
         protected virtual void AddCustomStepsToTheBeginning(List<SolutionBuildPipelineStep> steps)
         {
         }
@@ -132,15 +131,28 @@ namespace Volo.Abp.Studio.SolutionTemplates.Pipelines
                     continue;
                 }
 
-                var template = Template.Parse(Encoding.UTF8.GetString(bytes), path);
-                if (!template.HasErrors)
-                {
-                    var templateContext = new TemplateContext { MemberRenamer = member => member.Name };
-                    templateContext.PushGlobal(model);
-                    bytes = Encoding.UTF8.GetBytes(template.Render(templateContext));
-                }
+                yield return new FileEntry(name, Render(Encoding.UTF8.GetString(bytes), path, model) is { } text ? Encoding.UTF8.GetBytes(text) : bytes);
+            }
+        }
 
-                yield return new FileEntry(name, bytes);
+        /// <summary>The rendered text, or null when the text can't be parsed or uses a variable that the model doesn't have.</summary>
+        private static string? Render(string text, string path, ScriptObject model)
+        {
+            var template = Template.Parse(text, path);
+            if (template.HasErrors)
+            {
+                return null;
+            }
+
+            var templateContext = new TemplateContext { MemberRenamer = member => member.Name, StrictVariables = true };
+            templateContext.PushGlobal(model);
+            try
+            {
+                return template.Render(templateContext);
+            }
+            catch (ScriptRuntimeException)
+            {
+                return null;
             }
         }
 

@@ -222,11 +222,11 @@ namespace Volo.Abp.Studio.Modifying
     /// <summary>Reads and edits the .csproj file that sits beside a package's .abppkg file.</summary>
     public class ProjectFileManager : ICsprojFileManager, Packages.IPackageManager, Modules.Installing.ILocalModuleInstaller, ITransientDependency
     {
-        /// <summary>The version of the first framework package ("Volo.Abp.*") that the project references.</summary>
+        /// <summary>The version of the first framework package ("Volo.Abp.*", the LeptonX theme packages left out: they have their own versions) that the project references.</summary>
         public async Task<string?> GetAbpVersionAsync(string csprojPath)
         {
             var match = Regex.Match(await File.ReadAllTextAsync(csprojPath),
-                "<PackageReference\\s+Include=\"Volo\\.Abp\\.[^\"]*\"\\s+Version=\"([^\"]+)\"");
+                "<PackageReference\\s+Include=\"Volo\\.Abp\\.(?![^\"]*LeptonX)[^\"]*\"\\s+Version=\"([^\"]+)\"");
             return match.Success ? match.Groups[1].Value : null;
         }
 

@@ -53,10 +53,7 @@ namespace Volo.Abp.Studio.SolutionTemplates
     public class ModuleTemplateDefinition(string name, LocalizableString displayName, LocalizableString description,
         Type builderType, string icon, StudioLicenseType? licenseType = null, StudioLicenseType? otherLicenseType = null,
         LocalizableString? limitationWarningMessage = null, bool isOptional = false)
-        : StudioTemplateDefinitionBase(name, displayName, description, builderType, icon, licenseType, otherLicenseType, limitationWarningMessage)
-    {
-        public bool IsOptional { get; } = isOptional;
-    }
+        : StudioTemplateDefinitionBase(name, displayName, description, builderType, icon, licenseType, otherLicenseType, limitationWarningMessage);
 
     public class AbpStudioSolutionTemplateOptions
     {
