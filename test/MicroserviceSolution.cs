@@ -82,7 +82,7 @@ public static class MicroserviceSolution
         folder.Write(service + ".Contracts/MyCompanyName.MyProjectName.MicroserviceName.Contracts.csproj", "<Project />");
         folder.Write(service + ".Contracts/MicroserviceNameContractsModule.cs", "public class MicroserviceNameContractsModule {}");
         folder.Write("templates/microservice:service-nolayers/README.md",
-            "{%{{{ if completed_integration_steps[gateway_routes] }}Gateway routes added{{ else }}Add the gateway routes{{ end }}}%}");
+            "{{ if completed_integration_steps[gateway_routes] }}Gateway routes added{{ end }}; AppHost {{ if completed_integration_steps[aspire_app_host_configurations] }}configured{{ else }}to do{{ end }}");
 
         foreach (var template in new[] { "microservice:gateway", "microservice:web" })
         {

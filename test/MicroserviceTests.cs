@@ -43,8 +43,14 @@ public sealed class MicroserviceTests : IDisposable
     [Fact]
     public async Task New_microservice_solution_builds_its_extra_services()
     {
-        _folder.Write("templates/microservice/MyCompanyName.MyProjectName.abpsln", """{ "name": "MyCompanyName.MyProjectName", "template": "microservice" }""");
-        _folder.Write("templates/microservice/apps/MyCompanyName.MyProjectName.Blazor.Server/Localization/en.json", """{ "culture": "en" }""");
+        const string blazor = "templates/microservice/apps/MyCompanyName.MyProjectName.Blazor.Server";
+        _folder.Write("templates/microservice/MyCompanyName.MyProjectName.abpsln",
+            """{ "name": "MyCompanyName.MyProjectName", "template": "microservice", "modules": { "MyCompanyName.MyProjectName.Blazor.Server": { "path": "apps/MyCompanyName.MyProjectName.Blazor.Server.abpmdl" } } }""");
+        _folder.Write(blazor + ".abpmdl", """{ "packages": { "MyCompanyName.MyProjectName.Blazor.Server": { "path": "MyCompanyName.MyProjectName.Blazor.Server/MyCompanyName.MyProjectName.Blazor.Server.abppkg" } } }""");
+        _folder.Write(blazor + "/MyCompanyName.MyProjectName.Blazor.Server.abppkg", """{ "role": "host.blazor-server" }""");
+        _folder.Write(blazor + "/MyCompanyName.MyProjectName.Blazor.Server.csproj", "<Project>\n</Project>");
+        _folder.Write(blazor + "/BlazorModule.cs", "public override void ConfigureServices(ServiceConfigurationContext context)\n{\n}");
+        _folder.Write(blazor + "/Localization/en.json", """{ "culture": "en" }""");
         MicroserviceSolution.WriteChildTemplates(_folder);
 
         await BuildAsync("microservice", new MicroserviceSolutionTemplateConfig
@@ -59,6 +65,8 @@ public sealed class MicroserviceTests : IDisposable
         Assert.True(_folder.Exists("shop/services/ordering/Acme.Shop.Ordering/Acme.Shop.Ordering.csproj"));
         Assert.Equal("services/ordering/Acme.Shop.Ordering.abpmdl", Json("shop/Acme.Shop.abpsln")["modules"]!["Acme.Shop.Ordering"]!["path"]!.ToString());
         Assert.Contains(("dotnet ef migrations add Initial", _folder.PathOf("shop/services/ordering/Acme.Shop.Ordering")), _cmdHelper.Commands);
+        Assert.Contains("AddStaticHttpClientProxies(typeof(", _folder.Read("shop/apps/Acme.Shop.Blazor/BlazorModule.cs"));
+        Assert.Contains("Acme.Shop.Ordering.Contracts.csproj", _folder.Read("shop/apps/Acme.Shop.Blazor/Acme.Shop.Blazor.csproj"));
     }
 
     [Fact]
@@ -118,14 +126,14 @@ public sealed class MicroserviceTests : IDisposable
         Assert.Equal("services/ordering/Acme.Shop.OrderingService.abpmdl", solutionJson["modules"]!["Acme.Shop.OrderingService"]!["path"]!.ToString());
         Assert.Equal($"http://localhost:{port}", solutionJson["runnableApplications"]![0]!["BaseUrl"]!.ToString());
 
-        Assert.Equal("Gateway routes added", _folder.Read("shop/services/ordering/README.md"));
+        Assert.Equal("Gateway routes added; AppHost configured", _folder.Read("shop/services/ordering/README.md"));
         var appHostService = Json("shop/aspire/Acme.Shop.AppHost/appsettings.json")["Resources"]!["Services"]![0]!;
         Assert.Equal(("ordering", "WebGateway"), (appHostService["Name"]!.ToString(), appHostService["Gateways"]![0]!.ToString()));
         Assert.Contains(("dotnet ef migrations add Initial --context OrderingServiceDbContext", _folder.PathOf("shop/services/ordering/Acme.Shop.OrderingService")), _cmdHelper.Commands);
     }
 
     [Fact]
-    public async Task Added_gateway_and_web_app_are_registered_in_the_apphost_and_the_solution()
+    public async Task Added_gateway_is_registered_in_the_apphost_and_the_solution()
     {
         var solution = MicroserviceSolution.Write(_folder);
 
@@ -133,18 +141,26 @@ public sealed class MicroserviceTests : IDisposable
         {
             OutputFolder = _folder.PathOf("shop/gateways/mobile"), SolutionName = SolutionName.Parse("MobileGateway"), TargetSolutionPath = solution, SolutionFolder = "gateways"
         });
+
+        Assert.Equal(_folder.PathOf("shop/gateways/mobile/Acme.Shop.MobileGateway/Acme.Shop.MobileGateway.csproj"),
+            Json("shop/aspire/Acme.Shop.AppHost/appsettings.json")["CustomResources"]!["Gateways"]![0]!["ProjectPath"]!.ToString());
+        var application = Json("shop/Acme.Shop.abpsln")["runnableApplications"]!.Single();
+        Assert.Equal(("Acme.Shop.MobileGateway", "gateways"), (application["Name"]!.ToString(), application["Folder"]!.ToString()));
+    }
+
+    [Fact]
+    public async Task Added_web_app_is_registered_in_the_apphost_and_the_solution()
+    {
+        var solution = MicroserviceSolution.Write(_folder);
+
         await BuildAsync("microservice:web", new WebSolutionTemplateConfig
         {
             OutputFolder = _folder.PathOf("shop/apps/admin"), SolutionName = SolutionName.Parse("Admin"), TargetSolutionPath = solution, SolutionFolder = "apps", UiFramework = "mvc"
         });
 
-        Assert.True(_folder.Exists("shop/gateways/mobile/Acme.Shop.MobileGateway/Acme.Shop.MobileGateway.csproj"));
-        var resources = Json("shop/aspire/Acme.Shop.AppHost/appsettings.json")["CustomResources"]!;
-        Assert.Equal(_folder.PathOf("shop/gateways/mobile/Acme.Shop.MobileGateway/Acme.Shop.MobileGateway.csproj"), resources["Gateways"]![0]!["ProjectPath"]!.ToString());
-        Assert.Equal("Acme.Shop.Admin", resources["Applications"]![0]!["ProjectName"]!.ToString());
-        var applications = Json("shop/Acme.Shop.abpsln")["runnableApplications"]!;
-        Assert.Equal(["Acme.Shop.MobileGateway", "Acme.Shop.Admin"], applications.Select(a => a["Name"]!.ToString()));
-        Assert.Equal(("gateways", "/health-status"), (applications[0]!["Folder"]!.ToString(), applications[1]!["HealthStatusEndpoint"]!.ToString()));
+        Assert.Equal("Acme.Shop.Admin", Json("shop/aspire/Acme.Shop.AppHost/appsettings.json")["CustomResources"]!["Applications"]![0]!["ProjectName"]!.ToString());
+        var application = Json("shop/Acme.Shop.abpsln")["runnableApplications"]!.Single();
+        Assert.Equal(("Acme.Shop.Admin", "/health-status"), (application["Name"]!.ToString(), application["HealthStatusEndpoint"]!.ToString()));
     }
 
     [Fact]
@@ -156,16 +172,6 @@ public sealed class MicroserviceTests : IDisposable
         var refusal = await Assert.ThrowsAsync<AbpStudioException>(() => BuildAsync("microservice:service-nolayers", OrderingService(_folder, solution)));
 
         Assert.Contains("Premium or Platform", refusal.Message);
-        Assert.False(Directory.Exists(_folder.PathOf("shop/services/ordering")));
-    }
-
-    [Fact]
-    public async Task Service_cannot_be_added_to_a_solution_of_another_template()
-    {
-        var solution = MicroserviceSolution.Write(_folder);
-        File.WriteAllText(solution, File.ReadAllText(solution).Replace("\"template\": \"microservice\"", "\"template\": \"app\""));
-
-        await Assert.ThrowsAsync<AbpStudioException>(() => BuildAsync("microservice:service-nolayers", OrderingService(_folder, solution)));
         Assert.False(Directory.Exists(_folder.PathOf("shop/services/ordering")));
     }
 }

@@ -50,8 +50,8 @@ public class ServiceNoLayersTemplateSolutionBuilder : ExtensionTemplateSolutionB
         steps.Add(new Steps.AdjustUiApplicationStep());
         steps.Add(new Steps.AdjustDockerConfigStep());
         steps.Add(new Steps.AdjustHelmConfigStep());
-        steps.Add(new Steps.AdjustReadMeStep());
         steps.Add(new Steps.AdjustServiceAspireAppHostStep());
+        steps.Add(new Steps.AdjustReadMeStep());
         // Analytics is added last, after all adjustment steps.
         steps.Add(new SolutionSendAnalyticsStep());
     }

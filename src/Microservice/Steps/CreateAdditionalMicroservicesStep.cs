@@ -112,7 +112,7 @@ public class CreateAdditionalMicroservicesStep : SolutionBuildPipelineStep
         {
             "blazor-server" => new HashSet<string>()
             {
-                _microserviceSolutionTemplateConfig.SolutionName.FullName + ".Blazor.Server",
+                _microserviceSolutionTemplateConfig.SolutionName.FullName + ".Blazor",
             },
             "blazor" => new HashSet<string>()
             {
