@@ -88,7 +88,7 @@ async Task<int> NewAsync(string templateName)
     }
 
     var config = (SolutionBuilderTemplateConfig)Activator.CreateInstance(configType)!;
-    options["OutputFolder"] = output;
+    options["OutputFolder"] = Path.GetFullPath(output);
     configType.GetProperty("SolutionName")!.SetValue(config, SolutionName.Parse(name));
     SetProperties(config);
     FillDefaults(config);
@@ -133,15 +133,20 @@ async Task<int> UpgradeAsync(string templateName, string rootFolder, string modu
 }
 
 // Sets each "--Name value" option on the property of that name: strings (full paths for names
-// ending in Path or Folder), booleans, numbers, and comma-separated lists.
+// ending in Path), booleans, numbers, and comma-separated lists. Pro follows the licence: it is refused.
 void SetProperties(object target)
 {
     foreach (var (key, value) in options)
     {
         var property = target.GetType().GetProperty(key) ?? throw new AbpStudioException(message: $"{target.GetType().Name} has no property {key}");
+        if (key == "Pro")
+        {
+            throw new AbpStudioException(message: "Pro is not a choice: each template takes it from the licence.");
+        }
+
         var type = property.PropertyType;
         var items = value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        object converted = type == typeof(string) ? (key.EndsWith("Path") || key.EndsWith("Folder") ? Path.GetFullPath(value) : value)
+        object converted = type == typeof(string) ? (key.EndsWith("Path") ? Path.GetFullPath(value) : value)
             : type == typeof(List<LanguageInfo>) ? items.Select(c => new LanguageInfo(c)).ToList()
             : type == typeof(List<string>) ? items.ToList()
             : type == typeof(HashSet<string>) ? items.ToHashSet()
