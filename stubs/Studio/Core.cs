@@ -8,13 +8,9 @@ using Volo.Abp.Modularity;
 
 namespace Volo.Abp.Studio
 {
-    public class AbpStudioException : Exception
+    public class AbpStudioException(string? code = null, string? message = null, LogLevel logLevel = LogLevel.Error)
+        : Exception(message ?? code)
     {
-        public AbpStudioException(string? code = null, string? message = null, LogLevel logLevel = LogLevel.Error)
-            : base(message ?? code)
-        {
-        }
-
         public AbpStudioException WithData(string name, object value)
         {
             Data[name] = value;
