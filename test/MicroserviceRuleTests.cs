@@ -63,7 +63,7 @@ public sealed class MicroserviceRuleTests : IDisposable
     }
 
     [Fact]
-    public async Task Helm_step_falls_back_to_the_web_api_gateway_chart_and_an_empty_connection_string()
+    public async Task Helm_step_falls_back_to_the_web_api_gateway_chart_and_writes_no_connection_string_it_cannot_derive()
     {
         var config = MicroserviceTests.OrderingService(_folder, MicroserviceSolution.Write(_folder));
         File.Move(_folder.PathOf("shop/etc/helm/shop/charts/webgateway/templates/webgateway.yaml"), _folder.PathOf("shop/etc/helm/shop/charts/webgateway/templates/webapigateway.yaml"));
@@ -73,7 +73,8 @@ public sealed class MicroserviceRuleTests : IDisposable
         await RunAsync(new AdjustHelmConfigStep(), config);
 
         Assert.Contains("ReverseProxy__Clusters__Ordering__", _folder.Read("shop/etc/helm/shop/charts/webgateway/templates/webapigateway.yaml"));
-        Assert.Contains("    ordering: \"\"", _folder.Read("shop/etc/helm/values.shop-local.yaml"));
+        Assert.DoesNotContain("ordering:", _folder.Read("shop/etc/helm/values.shop-local.yaml"));
+        Assert.False(config.CompletedIntegrationSteps.ContainsKey(IntegrationSteps.HelmConnectionString));
         Assert.False(config.CompletedIntegrationSteps.ContainsKey(IntegrationSteps.BuildImages));
     }
 }

@@ -74,6 +74,7 @@ public sealed class MicroserviceTests : IDisposable
     {
         var solution = MicroserviceSolution.Write(_folder);
         var config = OrderingService(_folder, solution);
+        config.DatabaseProvider = config.DefaultDatabaseProvider; // as the studio fills a provider left unchosen
 
         await BuildAsync("microservice:service-nolayers", config);
 

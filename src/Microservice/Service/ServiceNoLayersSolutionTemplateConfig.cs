@@ -46,7 +46,7 @@ public class ServiceNoLayersSolutionTemplateConfig : SolutionBuilderTemplateConf
     
     public bool CreateInitialMigration { get; set; } = true;
     
-    public string DefaultDatabaseProvider { get; } = "mongodb";
+    public string DefaultDatabaseProvider { get; } = "ef";
     
     public string DefaultDatabaseManagementSystem { get; } = "sqlserver";
 

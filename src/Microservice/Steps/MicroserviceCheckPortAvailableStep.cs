@@ -66,7 +66,7 @@ public class MicroserviceCheckPortAvailableStep : SolutionBuildPipelineStep
         {
             var content = await fileSystem.File.ReadAllTextAsync(launchSetting);
 
-            var matches = Regex.Matches(content, "http.*\"");
+            var matches = Regex.Matches(content, "http[^;\"\r\n]*\"?");
 
             foreach (var match in matches)
             {

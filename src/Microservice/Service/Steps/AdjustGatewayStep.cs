@@ -28,9 +28,8 @@ public class AdjustGatewayStep : ModuleIntegrationStepBase
 
             if (gateway == null)
             {
-                // A missing gateway stops the whole loop, so gateways listed after it are not
-                // adjusted.
-                return;
+                // A missing gateway is skipped; gateways listed after it are still adjusted.
+                continue;
             }
 
             await AdjustAppSettingsAsync(context, templateConfig, gateway);

@@ -274,6 +274,10 @@ public class AdjustHelmConfigStep :  ModuleIntegrationStepBase
         }
 
         var connectionString = await GetConnectionStringAsync(content.JoinAsString(Environment.NewLine), templateConfig.SolutionName.ProjectName.RemovePostFix(StringComparison.InvariantCulture, "Service"));
+        if (connectionString == null)
+        {
+            return;
+        }
         
         // The new entry is indented two spaces deeper than the "connectionStrings:" line so that
         // it becomes a child key. It is inserted directly below that line.

@@ -239,7 +239,12 @@ public class AdjustUiApplicationStep : ModuleIntegrationStepBase
         }
 
         var contractsPath = fileSystem.Directory.GetFiles(outputConfig.OutputFolder, "*.Contracts.csproj", SearchOption.AllDirectories).FirstOrDefault();
-        var contractsModuleFile = await FindModuleFileAsync(contractsPath, fileSystem);
+        var contractsModuleFile = contractsPath == null ? null : await FindModuleFileAsync(contractsPath, fileSystem);
+        if (contractsModuleFile == null)
+        {
+            return;
+        }
+
         var moduleName = fileSystem.Path.GetFileName(contractsModuleFile).RemovePostFix(".cs");
 
         var toAdd = $".Services.AddStaticHttpClientProxies(typeof({moduleName}).Assembly);";
