@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Reflection;
 using JetBrains.Annotations;
 using Microsoft.Extensions.DependencyInjection;
+using Volo.Abp.Studio.Extensions.StandardTemplates;
 using Volo.Abp.Studio.SolutionTemplates.Common;
 using Volo.Abp.Studio.Solutions;
 
@@ -25,25 +26,25 @@ public class ExtensionTemplateSolutionBuilderBase : PipelinedTemplateSolutionBui
         {
             var solutionInfo = await context.ServiceProvider.GetRequiredService<SolutionInfoLoader>().LoadAsync(configWithTargetSolution.TargetSolutionPath);
 
-            commonVariables.AbpFrameworkVersion = solutionInfo.VersionInfo?.AbpFramework is not null ? solutionInfo.VersionInfo.AbpFramework : "9.3.6";
-            commonVariables.AbpCommercialVersion = solutionInfo.VersionInfo?.AbpCommercial is not null ? solutionInfo.VersionInfo.AbpCommercial : "9.3.6";
-            commonVariables.AbpStudioVersion = solutionInfo.VersionInfo?.AbpStudio is not null ? solutionInfo.VersionInfo.AbpStudio : "1.4.2";
-            commonVariables.LeptonXVersion = solutionInfo.VersionInfo?.LeptonX is not null ? solutionInfo.VersionInfo.LeptonX : "4.3.6";
-            commonVariables.TargetDotnetFramework = solutionInfo.VersionInfo?.TargetDotnetFramework is not null ? solutionInfo.VersionInfo.TargetDotnetFramework : "net9.0";
+            commonVariables.AbpFrameworkVersion = solutionInfo.VersionInfo?.AbpFramework ?? AbpStudioExtensionsConsts.AbpFrameworkVersion;
+            commonVariables.AbpCommercialVersion = solutionInfo.VersionInfo?.AbpCommercial ?? AbpStudioExtensionsConsts.AbpCommercialVersion;
+            commonVariables.AbpStudioVersion = solutionInfo.VersionInfo?.AbpStudio ?? AbpStudioExtensionsConsts.AbpStudioVersion;
+            commonVariables.LeptonXVersion = solutionInfo.VersionInfo?.LeptonX ?? AbpStudioExtensionsConsts.LeptonXVersion;
+            commonVariables.TargetDotnetFramework = solutionInfo.VersionInfo?.TargetDotnetFramework ?? AbpStudioExtensionsConsts.TargetDotnetFramework;
         }
         else
         {
-            commonVariables.TargetDotnetFramework = "net9.0";
-            commonVariables.AbpFrameworkVersion = "9.3.6";
-            commonVariables.AbpCommercialVersion = "9.3.6";
-            commonVariables.AbpStudioVersion = "1.4.2";
-            commonVariables.LeptonXVersion = "4.3.6";
+            commonVariables.TargetDotnetFramework = AbpStudioExtensionsConsts.TargetDotnetFramework;
+            commonVariables.AbpFrameworkVersion = AbpStudioExtensionsConsts.AbpFrameworkVersion;
+            commonVariables.AbpCommercialVersion = AbpStudioExtensionsConsts.AbpCommercialVersion;
+            commonVariables.AbpStudioVersion = AbpStudioExtensionsConsts.AbpStudioVersion;
+            commonVariables.LeptonXVersion = AbpStudioExtensionsConsts.LeptonXVersion;
         }
         
         // These three values are set on every path, independent of whether a target solution was
         // found.
         commonVariables.CreationTime = DateTimeOffset.UtcNow;
-        commonVariables.DotnetDockerImageVersion = "9.0";
+        commonVariables.DotnetDockerImageVersion = AbpStudioExtensionsConsts.DotnetDockerImageVersion;
         // Records the file version of the assembly holding this type, not of the solution being
         // changed.
         commonVariables.CreatedStudioVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
