@@ -15,7 +15,7 @@ namespace Volo.Abp.Studio.Extensions.StandardTemplates.App;
 public class AppTemplateSolutionBuilder : ExtensionTemplateSolutionBuilderBase
 {
     public AppTemplateSolutionBuilder()
-        : base("Volo.Abp.Studio.Extensions.StandardSolutionTemplates")
+        : base(AbpStudioExtensionsStandardTemplatesCoreModule.ExtensionName)
     {
     }
 

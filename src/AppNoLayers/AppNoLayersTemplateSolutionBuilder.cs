@@ -8,7 +8,7 @@ using Volo.Abp.Studio.SolutionTemplates.Pipelines;
 namespace Volo.Abp.Studio.Extensions.StandardTemplates.AppNoLayers;
 
 public class AppNoLayersTemplateSolutionBuilder()
-    : ExtensionTemplateSolutionBuilderBase("Volo.Abp.Studio.Extensions.StandardSolutionTemplates")
+    : ExtensionTemplateSolutionBuilderBase(AbpStudioExtensionsStandardTemplatesCoreModule.ExtensionName)
 {
     protected override void AddCustomStepsToTheBeginning(List<SolutionBuildPipelineStep> steps)
     {

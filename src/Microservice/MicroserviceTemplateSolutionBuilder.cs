@@ -10,7 +10,7 @@ namespace Volo.Abp.Studio.Extensions.StandardTemplates.Microservice;
 
 public class MicroserviceTemplateSolutionBuilder : ExtensionTemplateSolutionBuilderBase
 {
-    public MicroserviceTemplateSolutionBuilder() : base("Volo.Abp.Studio.Extensions.StandardSolutionTemplates")
+    public MicroserviceTemplateSolutionBuilder() : base(AbpStudioExtensionsStandardTemplatesCoreModule.ExtensionName)
     {
     }
 

@@ -10,7 +10,7 @@ namespace Volo.Abp.Studio.Extensions.StandardTemplates.ModuleDdd;
 
 public class ModuleDddTemplateSolutionBuilder : ExtensionTemplateSolutionBuilderBase
 {
-    public ModuleDddTemplateSolutionBuilder() : base("Volo.Abp.Studio.Extensions.StandardSolutionTemplates")
+    public ModuleDddTemplateSolutionBuilder() : base(AbpStudioExtensionsStandardTemplatesCoreModule.ExtensionName)
     {
     }
     

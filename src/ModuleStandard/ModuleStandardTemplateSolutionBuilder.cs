@@ -15,7 +15,7 @@ namespace Volo.Abp.Studio.Extensions.StandardTemplates.ModuleStandard;
 /// </summary>
 public class ModuleStandardTemplateSolutionBuilder : ExtensionTemplateSolutionBuilderBase
 {
-    public ModuleStandardTemplateSolutionBuilder() : base("Volo.Abp.Studio.Extensions.StandardSolutionTemplates")
+    public ModuleStandardTemplateSolutionBuilder() : base(AbpStudioExtensionsStandardTemplatesCoreModule.ExtensionName)
     {
     }
     

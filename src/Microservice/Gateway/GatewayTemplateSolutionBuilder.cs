@@ -15,7 +15,7 @@ namespace Volo.Abp.Studio.Extensions.StandardTemplates.Microservice.Gateway;
 /// </summary>
 public class GatewayTemplateSolutionBuilder : ExtensionTemplateSolutionBuilderBase
 {
-    public GatewayTemplateSolutionBuilder() : base("Volo.Abp.Studio.Extensions.StandardSolutionTemplates")
+    public GatewayTemplateSolutionBuilder() : base(AbpStudioExtensionsStandardTemplatesCoreModule.ExtensionName)
     {
     }
 

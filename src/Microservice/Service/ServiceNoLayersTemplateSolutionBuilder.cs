@@ -14,7 +14,7 @@ namespace Volo.Abp.Studio.Extensions.StandardTemplates.Microservice.Service;
 public class ServiceNoLayersTemplateSolutionBuilder : ExtensionTemplateSolutionBuilderBase
 {
     public ServiceNoLayersTemplateSolutionBuilder()
-        : base("Volo.Abp.Studio.Extensions.StandardSolutionTemplates")
+        : base(AbpStudioExtensionsStandardTemplatesCoreModule.ExtensionName)
     {
     }
 

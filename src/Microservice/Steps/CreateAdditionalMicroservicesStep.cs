@@ -39,7 +39,7 @@ public class CreateAdditionalMicroservicesStep : SolutionBuildPipelineStep
             // services that come after it.
             var solutionBuilderContext = new SolutionBuilderContext(
                 context.ServiceProvider,
-                "microservice:service-nolayers",
+                ServiceNoLayersSolutionTemplateConfig.TemplateName,
                 CreateServiceNoLayersSolutionTemplateConfig(service)
             );
 

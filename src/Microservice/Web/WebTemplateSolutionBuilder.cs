@@ -12,7 +12,7 @@ namespace Volo.Abp.Studio.Extensions.StandardTemplates.Microservice.Web;
 
 public class WebTemplateSolutionBuilder : ExtensionTemplateSolutionBuilderBase
 {
-    public WebTemplateSolutionBuilder() : base("Volo.Abp.Studio.Extensions.StandardSolutionTemplates")
+    public WebTemplateSolutionBuilder() : base(AbpStudioExtensionsStandardTemplatesCoreModule.ExtensionName)
     {
     }
 
