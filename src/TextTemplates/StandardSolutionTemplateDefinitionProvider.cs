@@ -11,18 +11,18 @@ public class StandardSolutionTemplateDefinitionProvider : TemplateDefinitionProv
     public override void Define(ITemplateDefinitionContext context)
     {
         // Microservices - Services - Steps
-        context.Add(new TemplateDefinition("Microservice.Service.NewHelmChart.Chart", null, null, true)
+        context.Add(new TemplateDefinition(StandardSolutionTemplateNames.Microservice.Service.NewHelmChart.Chart, null, null, true)
             .WithVirtualFilePath("/Microservice/Service/Steps/TextTemplates/NewHelmChart/Chart.yaml.tpl", true));
         
         // The template names must match the ones the rendering steps ask for exactly, and each
         // virtual path must match the embedded file, or rendering fails at runtime.
-        context.Add(new TemplateDefinition("Microservice.Service.NewHelmChart.Values", null, null, true)
+        context.Add(new TemplateDefinition(StandardSolutionTemplateNames.Microservice.Service.NewHelmChart.Values, null, null, true)
             .WithVirtualFilePath("/Microservice/Service/Steps/TextTemplates/NewHelmChart/values.yaml.tpl", true));
         
-        context.Add(new TemplateDefinition("Microservice.Service.NewHelmChart.MyMicroserviceName", null, null, true)
+        context.Add(new TemplateDefinition(StandardSolutionTemplateNames.Microservice.Service.NewHelmChart.MyMicroserviceName, null, null, true)
             .WithVirtualFilePath("/Microservice/Service/Steps/TextTemplates/NewHelmChart/MyMicroserviceName.yaml.tpl", true));
         
-        context.Add(new TemplateDefinition("Microservice.Service.NewHelmChart.MyMicroserviceNameService", null, null, true)
+        context.Add(new TemplateDefinition(StandardSolutionTemplateNames.Microservice.Service.NewHelmChart.MyMicroserviceNameService, null, null, true)
             .WithVirtualFilePath("/Microservice/Service/Steps/TextTemplates/NewHelmChart/MyMicroserviceName-service.yaml.tpl", true));
     }
 }

@@ -10,6 +10,7 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Volo.Abp.DependencyInjection;
+using Volo.Abp.Studio.Extensions.StandardTemplates.TextTemplates;
 using Volo.Abp.Studio.Helpers;
 using Volo.Abp.Studio.SolutionTemplates.Common;
 using Volo.Abp.Studio.SolutionTemplates.Pipelines;
@@ -174,20 +175,20 @@ public class AdjustHelmConfigStep :  ModuleIntegrationStepBase
         
         // Render values.yaml
         var valuesYamlContent = await templateRenderer.RenderAsync(
-            "Microservice.Service.NewHelmChart.Values",
+            StandardSolutionTemplateNames.Microservice.Service.NewHelmChart.Values,
             model: model);
         var valuesYamlPath = Path.Combine(outputDirectory, "values.yaml");
         await fileSystem.File.WriteAllTextAsync(valuesYamlPath, valuesYamlContent);
         
         var chartYamlContent = await templateRenderer.RenderAsync(
-            "Microservice.Service.NewHelmChart.Chart",
+            StandardSolutionTemplateNames.Microservice.Service.NewHelmChart.Chart,
             model: model);
         
         var chartYamlPath = Path.Combine(outputDirectory, "Chart.yaml");
         await fileSystem.File.WriteAllTextAsync(chartYamlPath, chartYamlContent);
 
         var microserviceYamlContent = await templateRenderer.RenderAsync(
-            "Microservice.Service.NewHelmChart.MyMicroserviceName",
+            StandardSolutionTemplateNames.Microservice.Service.NewHelmChart.MyMicroserviceName,
             model: model);
         
         // The file names use the service name without the "Service" suffix. For example,
@@ -196,7 +197,7 @@ public class AdjustHelmConfigStep :  ModuleIntegrationStepBase
         await fileSystem.File.WriteAllTextAsync(microserviceYamlPath, microserviceYamlContent);
         
         var microserviceServiceYamlContent = await templateRenderer.RenderAsync(
-            "Microservice.Service.NewHelmChart.MyMicroserviceNameService",
+            StandardSolutionTemplateNames.Microservice.Service.NewHelmChart.MyMicroserviceNameService,
             model: model);
         
         var microserviceServiceYamlPath = Path.Combine(outputChartsDirectory, model.MicroserviceNameWithoutPostfix.ToLowerInvariant() + "-service.yaml");
