@@ -23,11 +23,11 @@ public class MicroserviceCreateInitialMigrationsStep : SolutionBuildPipelineStep
             return;
         }
 
-        var asyncTaskService = (IAsyncTaskService)context.ServiceProvider.GetRequiredService(typeof(IAsyncTaskService));
+        var asyncTaskService = context.ServiceProvider.GetRequiredService<IAsyncTaskService>();
 
-        var migrationService = (DatabaseMigrationService)context.ServiceProvider.GetRequiredService(typeof(DatabaseMigrationService));
+        var migrationService = context.ServiceProvider.GetRequiredService<DatabaseMigrationService>();
 
-        var taskStatusUpdater = (ITaskStatusUpdater)context.ServiceProvider.GetRequiredService(typeof(ITaskStatusUpdater));
+        var taskStatusUpdater = context.ServiceProvider.GetRequiredService<ITaskStatusUpdater>();
 
         // The same id is given to the task and to each status update, so the progress text is
         // shown on this task.

@@ -21,7 +21,7 @@ public class MicroserviceGenerateCertificateStep : SolutionBuildPipelineStep
             return;
         }
 
-        var asyncTaskService = (IAsyncTaskService)context.ServiceProvider.GetRequiredService(typeof(IAsyncTaskService));
+        var asyncTaskService = context.ServiceProvider.GetRequiredService<IAsyncTaskService>();
 
         await asyncTaskService.AddTaskAsync(new AsyncTask()
         {

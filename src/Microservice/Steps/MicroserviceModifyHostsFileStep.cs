@@ -19,7 +19,7 @@ public class MicroserviceModifyHostsFileStep : SolutionBuildPipelineStep
             return;
         }
         
-        var taskService = (IAsyncTaskService)context.ServiceProvider.GetRequiredService(typeof(IAsyncTaskService));
+        var taskService = context.ServiceProvider.GetRequiredService<IAsyncTaskService>();
         var administrativeManager = context.ServiceProvider.GetRequiredService<AdministrativeManager>();
         // Example: project "Acme" gives prefix "acme-local" and host names like
         // "acme-local-authserver".

@@ -70,9 +70,9 @@ public class AdjustGatewayAspireAppHostStep : ModuleIntegrationStepBase
         // "<solution>.<full solution name>", e.g. "Acme.Gateway" with "Acme.Gateway.csproj".
         var newGateway = new JObject
         {
-            ["Name"] = ((ITemplateConfigWithOutputFolderAndSolutionName)templateConfig).SolutionName.ProjectName,
+            ["Name"] = templateConfig.SolutionName.ProjectName,
             ["ProjectName"] = GetProjectName(templateConfig),
-            ["ProjectPath"] = Path.Combine(((ITemplateConfigWithOutputFolderAndSolutionName)templateConfig).OutputFolder, GetProjectName(templateConfig),
+            ["ProjectPath"] = Path.Combine(templateConfig.OutputFolder, GetProjectName(templateConfig),
                 GetProjectName(templateConfig) + ".csproj"),
             ["Services"] = new JArray()
         };
@@ -97,7 +97,7 @@ public class AdjustGatewayAspireAppHostStep : ModuleIntegrationStepBase
 
     private string GetProjectName(ITemplateConfigWithTargetSolution templateConfig)
     {
-        return GetSolutionProjectName(templateConfig) + "." + ((ITemplateConfigWithOutputFolderAndSolutionName)templateConfig).SolutionName.FullName;
+        return GetSolutionProjectName(templateConfig) + "." + templateConfig.SolutionName.FullName;
     }
 
     private string GetSolutionProjectName(ITemplateConfigWithTargetSolution templateConfig)

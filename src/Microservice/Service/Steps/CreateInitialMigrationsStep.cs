@@ -25,8 +25,8 @@ public class CreateInitialMigrationsStep : SolutionBuildPipelineStep
             return;
         }
 
-        var asyncTaskService = (IAsyncTaskService)context.ServiceProvider.GetRequiredService(typeof(IAsyncTaskService));
-        var migrationService = (DatabaseMigrationService)context.ServiceProvider.GetRequiredService(typeof(DatabaseMigrationService));
+        var asyncTaskService = context.ServiceProvider.GetRequiredService<IAsyncTaskService>();
+        var migrationService = context.ServiceProvider.GetRequiredService<DatabaseMigrationService>();
 
         await asyncTaskService.AddTaskAsync(new AsyncTask
         {
@@ -41,7 +41,7 @@ public class CreateInitialMigrationsStep : SolutionBuildPipelineStep
                     SearchOption.TopDirectoryOnly).First();
                 
                 await migrationService.AddAsync(
-                    Path.Combine(serviceFolder),
+                    serviceFolder,
                     templateConfig.SolutionName.ProjectName + "DbContext",
                     null,
                     "Initial");
