@@ -84,10 +84,10 @@ public class AppNoLayersLocalizationFilesConfigurationStep : SolutionBuildPipeli
             var cultureName = Path.GetFileNameWithoutExtension(fileName);
             cultureName = cultureName.EnsureForwardSlash();
 
-            var isSelectedForTheProject = templateConfig.SelectedLanguages
+            var isNotSelectedForTheProject = templateConfig.SelectedLanguages
                 .All(l => l.CultureName != cultureName);
             
-            if (isSelectedForTheProject)
+            if (isNotSelectedForTheProject)
             {
                 context.Files.Remove(fileEntry);
             }

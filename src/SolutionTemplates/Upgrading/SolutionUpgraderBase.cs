@@ -133,13 +133,13 @@ public abstract class SolutionUpgraderBase
 
     protected async Task AddLicenseCodeAsync(SolutionUpgradeContext context, DeveloperApiKeyResult developerApiKeyResult)
     {
-        var projects = FileSystem.Directory.GetFiles(context.RootFolder, "appsettings.json", SearchOption.AllDirectories).ToList();
+        var appSettingsFiles = FileSystem.Directory.GetFiles(context.RootFolder, "appsettings.json", SearchOption.AllDirectories).ToList();
 
-        foreach (var project in projects)
+        foreach (var appSettingsFile in appSettingsFiles)
         {
             // The secrets file sits beside each appsettings.json, e.g. "src/App/appsettings.json"
             // gives "src/App/appsettings.secrets.json".
-            var secretsFilePath = project.RemovePostFix("appsettings.json") + "appsettings.secrets.json";
+            var secretsFilePath = appSettingsFile.RemovePostFix("appsettings.json") + "appsettings.secrets.json";
             if (FileSystem.File.Exists(secretsFilePath))
             {
                 var secretsFileContent = JObject.Parse(await FileSystem.File.ReadAllTextAsync(secretsFilePath));
@@ -478,10 +478,10 @@ public abstract class SolutionUpgraderBase
                 FileSystem.Directory.Move(leptonxLiteLogoImageOldPath, leptonxLiteLogoImageOldPath.Replace("leptonxlite", "leptonx"));
             }
 
-            var leptonxliteLogoImageOldPath = FileSystem.Path.Combine(rootPath!, "wwwroot", "images", "logo", "leptonx-lite");
-            if (FileSystem.Directory.Exists(leptonxliteLogoImageOldPath))
+            var leptonxHyphenLiteLogoImageOldPath = FileSystem.Path.Combine(rootPath!, "wwwroot", "images", "logo", "leptonx-lite");
+            if (FileSystem.Directory.Exists(leptonxHyphenLiteLogoImageOldPath))
             {
-                FileSystem.Directory.Move(leptonxliteLogoImageOldPath, leptonxliteLogoImageOldPath.Replace("leptonx-lite", "leptonx"));
+                FileSystem.Directory.Move(leptonxHyphenLiteLogoImageOldPath, leptonxHyphenLiteLogoImageOldPath.Replace("leptonx-lite", "leptonx"));
             }
         }
     }

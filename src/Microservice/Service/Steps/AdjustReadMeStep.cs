@@ -37,13 +37,13 @@ public class AdjustReadMeStep : ModuleIntegrationStepBase
         {
             var integrationSteps = new { templateConfig.CompletedIntegrationSteps };
             var scriptObject = new ScriptObject();
-            var context1 = new TemplateContext();
+            var templateContext = new TemplateContext();
             scriptObject.Import(typeof(IntegrationSteps));
             scriptObject.Import(integrationSteps);
-            context1.PushGlobal(scriptObject);
+            templateContext.PushGlobal(scriptObject);
 
             // Any parse or render error is only printed, and the readme is left as it was.
-            var result = await Template.Parse(content).RenderAsync(context1);
+            var result = await Template.Parse(content).RenderAsync(templateContext);
             if (result == null)
             {
                 return;

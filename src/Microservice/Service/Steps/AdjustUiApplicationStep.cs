@@ -114,12 +114,12 @@ public class AdjustUiApplicationStep : ModuleIntegrationStepBase
         var moduleFileManager = context.ServiceProvider.GetRequiredService<IModuleFileManager>();
         var moduleInstaller = context.ServiceProvider.GetRequiredService<ILocalModuleInstaller>();
 
-        if (context.TemplateConfig is not ITemplateConfigWithOutputFolderAndSolutionName contracts)
+        if (context.TemplateConfig is not ITemplateConfigWithOutputFolderAndSolutionName outputConfig)
         {
             return;
         }
 
-        var contractsFolders = fileSystem.Directory.GetDirectories(contracts.OutputFolder);
+        var contractsFolders = fileSystem.Directory.GetDirectories(outputConfig.OutputFolder);
         // Only the first top-level folder ending in ".Contracts" is used.
         var contractFolder = contractsFolders.FirstOrDefault(x => x.EndsWith(".Contracts"));
         if (contractFolder.IsNullOrWhiteSpace())
@@ -134,7 +134,7 @@ public class AdjustUiApplicationStep : ModuleIntegrationStepBase
             return;
         }
 
-        var createdModule = fileSystem.Directory.GetFiles(contracts.OutputFolder, "*.abpmdl").FirstOrDefault();
+        var createdModule = fileSystem.Directory.GetFiles(outputConfig.OutputFolder, "*.abpmdl").FirstOrDefault();
 
         // The web module file is searched two levels above the UI project file, in the parent of
         // the project's folder.
