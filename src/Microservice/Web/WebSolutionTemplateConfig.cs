@@ -76,8 +76,8 @@ public class WebSolutionTemplateConfig : SolutionBuilderTemplateConfig,
         // Health endpoints are set only for mvc and blazor-server. Other UIs leave them unset.
         if (UiFramework is "mvc" or "blazor-server")
         {
-            runnableApplicationContribution.HealthStatusEndpoint = $"/health-status";
-            runnableApplicationContribution.HealthUiEndpoint =  $"/health-ui";
+            runnableApplicationContribution.HealthStatusEndpoint = "/health-status";
+            runnableApplicationContribution.HealthUiEndpoint =  "/health-ui";
         }
 
         list.Add(runnableApplicationContribution);

@@ -175,7 +175,7 @@ public abstract class SolutionUpgraderBase
                 await FileSystem.File.WriteAllTextAsync(dbMigrationService, Regex.Replace(content, @"using\s*Volo\.Abp\.TenantManagement;",
                     _ =>  
                     {
-                        return $"using Volo.Saas.Tenants;";
+                        return "using Volo.Saas.Tenants;";
                     }));
             }
         }
@@ -245,21 +245,21 @@ public abstract class SolutionUpgraderBase
         content = Regex.Replace(content, @"\;*\s*[^\;]*\.ConfigureIdentityPro\(\)\;", match =>
         {
             var baseLine = match.ToString().TrimStart(';').TrimStart();
-            var replacement = $"{match.ToString()}{Environment.NewLine}" + $"        {baseLine.Replace("ConfigureIdentityPro", "ConfigureSaas")}";
+            var replacement = $"{match}{Environment.NewLine}        {baseLine.Replace("ConfigureIdentityPro", "ConfigureSaas")}";
 
             if (context.InstallGdpr)
             {
-                replacement += $"{Environment.NewLine}" + $"        {baseLine.Replace("ConfigureIdentityPro", "ConfigureGdpr")}";
+                replacement += $"{Environment.NewLine}        {baseLine.Replace("ConfigureIdentityPro", "ConfigureGdpr")}";
             }
 
             if (context.InstallTextTemplateManagement)
             {
-                replacement += $"{Environment.NewLine}" + $"        {baseLine.Replace("ConfigureIdentityPro", "ConfigureTextTemplateManagement")}";
+                replacement += $"{Environment.NewLine}        {baseLine.Replace("ConfigureIdentityPro", "ConfigureTextTemplateManagement")}";
             }
 
             if (context.InstallLanguageManagement)
             {
-                replacement += $"{Environment.NewLine}" + $"        {baseLine.Replace("ConfigureIdentityPro", "ConfigureLanguageManagement")}";
+                replacement += $"{Environment.NewLine}        {baseLine.Replace("ConfigureIdentityPro", "ConfigureLanguageManagement")}";
             }
 
             return replacement;

@@ -210,7 +210,7 @@ public class AdjustHelmConfigStep :  ModuleIntegrationStepBase
     {
         // The chart folder is "<helm>/<solution>/charts/<service>", all lowercased. The trailing
         // "service" is removed only after lowercasing, so "OrderingService" maps to "ordering".
-        return $"{Path.Combine(templateConfig.TargetHelmDirectory, targetSolutionName.ToLowerInvariant(), "charts", templateConfig.SolutionName.ProjectName.ToLowerInvariant().RemovePostFix("service"))}";
+        return Path.Combine(templateConfig.TargetHelmDirectory, targetSolutionName.ToLowerInvariant(), "charts", templateConfig.SolutionName.ProjectName.ToLowerInvariant().RemovePostFix("service"));
     }
 
     private async Task AdjustBuildAllImagesAsync(SolutionBuildPipelineContext context, ITemplateConfigWithTargetHelmConfig templateConfig)
@@ -445,7 +445,7 @@ public class AdjustHelmConfigStep :  ModuleIntegrationStepBase
             //In old templates, it was webapigateway instead of webgateway
             yamlFile = fileSystem.Directory.GetFiles(
                 templateConfig.TargetHelmDirectory,
-                $"webapigateway.yaml",
+                "webapigateway.yaml",
                 SearchOption.AllDirectories).FirstOrDefault();
         }
 
